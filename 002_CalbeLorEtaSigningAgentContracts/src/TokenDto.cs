@@ -28,6 +28,6 @@ public sealed record TokenDto(
 
 public enum TokenPresence
 {
-    Now,
-    Previously,
+    Present,
+    Removed,
 }

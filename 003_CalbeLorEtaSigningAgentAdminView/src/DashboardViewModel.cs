@@ -134,7 +134,7 @@ public sealed partial class DashboardViewModel : PageViewModel
             if (Accept(r))
             {
                 _notifications.Show(ToastKind.Success, "Scan finished",
-                    $"{r.Value!.Count(t => t.Presence == TokenPresence.Attached)} token(s) attached.");
+                    $"{r.Value!.Count(t => t.Presence == TokenPresence.Present)} token(s) attached.");
                 await RefreshCoreAsync(token);
             }
         }, linked.Token);
