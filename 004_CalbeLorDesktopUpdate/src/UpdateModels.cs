@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 
-namespace CalbeLor.EtaSigningAgent.Admin.ViewModels;
+namespace CalbeLor.DesktopUpdate;
 
 /// <summary>
 /// Every catalog field but Packages is nullable, so a partial catalog still deserializes; callers
