@@ -2,8 +2,11 @@
 # Stand-in for the taxpayer's USB signing token (not rebuilt: the real token and its vendor driver).
 # Creates, once, a SoftHSM2 token (system default configuration; run as root) labelled
 # "CalbeLor Test Token" (user PIN 123456, SO PIN 12345678) holding an RSA-2048 key pair and a
-# self-signed test certificate, valid two years, whose subject carries
-# organizationIdentifier (2.5.4.97) VATEG-<taxpayer>. Key and certificate share ID 01 and a label.
+# test certificate, valid two years, whose subject carries organizationIdentifier (2.5.4.97)
+# VATEG-<taxpayer>. Key and certificate share ID 01 and a label. The certificate is issued by a
+# throw-away test CA that Mono's machine trust store is told to trust (its key is discarded), so
+# the agent sees a chain ending in a trusted root; the CA publishes no revocation list, so runs
+# set Agent__RevocationCheck=NoCheck.
 # Taxpayer: env TOKEN_TAXPAYER (default 123456789). When the token exists, it only prints its details.
 set -euo pipefail
 
@@ -52,10 +55,17 @@ fi
 softhsm2-util --init-token --free --label "$TOKEN_LABEL" --pin "$USER_PIN" --so-pin "$SO_PIN" >/dev/null
 
 # The subject is written most-general first so .NET shows it as "CN=…, O=…, C=EG, OID.2.5.4.97=VATEG-…".
-openssl req -x509 -newkey rsa:2048 -nodes -sha256 -days 730 -keyout "$WORK/key.p8" -out "$WORK/cert.pem" \
-    -subj "/organizationIdentifier=VATEG-$TAXPAYER/C=EG/O=CalbeLor Test Company/CN=CalbeLor Test Signer" \
-    -addext "basicConstraints=critical,CA:FALSE" -addext "keyUsage=critical,digitalSignature,nonRepudiation" 2>/dev/null
+openssl req -x509 -newkey rsa:2048 -nodes -sha256 -days 3650 -keyout "$WORK/ca.key" -out "$WORK/ca.pem" \
+    -subj "/C=EG/O=CalbeLor Test Authority/CN=CalbeLor Test Issuing CA" \
+    -addext "basicConstraints=critical,CA:TRUE" -addext "keyUsage=critical,keyCertSign,cRLSign" 2>/dev/null
+openssl req -new -newkey rsa:2048 -nodes -keyout "$WORK/key.p8" -out "$WORK/cert.csr" \
+    -subj "/organizationIdentifier=VATEG-$TAXPAYER/C=EG/O=CalbeLor Test Company/CN=CalbeLor Test Signer" 2>/dev/null
+printf 'basicConstraints=critical,CA:FALSE\nkeyUsage=critical,digitalSignature,nonRepudiation\n' >"$WORK/ext"
+openssl x509 -req -in "$WORK/cert.csr" -CA "$WORK/ca.pem" -CAkey "$WORK/ca.key" -CAcreateserial -days 730 -sha256 \
+    -extfile "$WORK/ext" -out "$WORK/cert.pem" 2>/dev/null
 openssl x509 -in "$WORK/cert.pem" -outform DER -out "$WORK/cert.der"
+openssl x509 -in "$WORK/ca.pem" -outform DER -out "$WORK/ca.der"
+if command -v certmgr >/dev/null; then certmgr -add -c -m Trust "$WORK/ca.der" >/dev/null; fi
 
 softhsm2-util --import "$WORK/key.p8" --token "$TOKEN_LABEL" --label "$OBJECT_LABEL" --id "$OBJECT_ID" --pin "$USER_PIN" >/dev/null
 p11 --login --pin "$USER_PIN" --write-object "$WORK/cert.der" --type cert --id "$OBJECT_ID" --label "$OBJECT_LABEL" >/dev/null

@@ -36,7 +36,7 @@ public sealed class AgentOptions
     internal static string[]? ParseOriginList(string? value)
     {
         var origins = (value ?? string.Empty)
-            .Split([';', ',', ' '], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+            .Split([';', ',', ' '], StringSplitOptions.RemoveEmptyEntries).Select(origin => origin.Trim())
             .Select(origin => origin.TrimEnd('/'))
             .Where(origin => Uri.TryCreate(origin, UriKind.Absolute, out var url)
                 && (url.Scheme is "https" or "http"))

@@ -318,7 +318,7 @@ internal sealed class AgentTrayContext : ApplicationContext
     private void Restart()
     {
         // The executable path is read before the host is stopped and disposed.
-        var executable = Environment.ProcessPath;
+        var executable = Application.ExecutablePath;
         StopHost();
         if (!string.IsNullOrEmpty(executable))
         {

@@ -23,4 +23,31 @@ public sealed class DeviceRegistrar
         _signer = signer;
         _logger = logger;
     }
+
+    /// <summary>
+    /// Registers with the configured backend, reporting this computer's certificates, stores the
+    /// registration and returns the server's message.
+    /// </summary>
+    public async Task<string> RegisterAsync(string registrationKey, CancellationToken ct)
+    {
+        IReadOnlyList<ReportedCertificate> certificates;
+        try
+        {
+            certificates = await Task.Run(_signer.ListCertificates, ct).ConfigureAwait(false);
+        }
+        catch (Exception ex) when (ex is not OperationCanceledException)
+        {
+            // A token that cannot be read now must not block registration; assignments can follow later.
+            _logger.LogWarning("Registering without certificates: the token could not be read ({Error}).", ex.Message);
+            certificates = [];
+        }
+
+        var (registration, message) = await _device.RegisterAsync(
+            _device.BackendBaseUrl, registrationKey.Trim(), Environment.MachineName, DeviceSigning.AgentVersion, certificates, ct)
+            .ConfigureAwait(false);
+        _store.SaveRegistration(registration);
+        _logger.LogInformation("Registered as signing device {DeviceId} for {Tenant} at {Backend}.",
+            registration.DeviceId, registration.Tenant, registration.BackendBaseUrl);
+        return message;
+    }
 }

@@ -130,7 +130,7 @@ public sealed class LocalSignerBridge : BackgroundService
         // Comparison ignores case and a trailing slash, matching how the allowed list was
         // normalized.
         var originAllowed = !string.IsNullOrEmpty(origin)
-            && System.MemoryExtensions.Contains(_allowedOrigins, origin.TrimEnd('/'), StringComparer.OrdinalIgnoreCase);
+            && _allowedOrigins.Contains(origin.TrimEnd('/'), StringComparer.OrdinalIgnoreCase);
 
         // A non-empty Origin that is not on the list is not one of our pages.
         if (!string.IsNullOrEmpty(origin) && !originAllowed)
