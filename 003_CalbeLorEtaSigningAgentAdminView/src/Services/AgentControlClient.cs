@@ -1,0 +1,176 @@
+using System.IO;
+using System.IO.Pipes;
+using System.Runtime.InteropServices;
+using System.Text;
+using System.Text.Json;
+using CalbeLor.EtaSigningAgent.Contracts;
+using Microsoft.Win32.SafeHandles;
+
+namespace CalbeLor.EtaSigningAgent.Admin.Services;
+
+/// <summary>How one call to the agent ended.</summary>
+public enum AgentCallStatus
+{
+    Ok,
+    AgentNotRunning,
+    ServerUnverified,
+    Timeout,
+    Denied,
+    Failed,
+}
+
+/// <summary>What the console knows about the process serving the control pipe.</summary>
+public enum AgentServerTrust
+{
+    /// <summary>Only the pipe name matched: the server's program could not be established, or it is an agent elsewhere.</summary>
+    NameOnly,
+    /// <summary>The server is the agent executable installed beside this console.</summary>
+    Verified,
+}
+
+/// <summary>The console's one way to talk to the agent: one request, one answer, over the control pipe.</summary>
+public interface IAgentControlClient
+{
+    Task<AgentCallResult<T>> CallAsync<T>(string operation, object? payload = null, CancellationToken ct = default);
+
+    /// <summary>The trust established on the last connection.</summary>
+    AgentServerTrust LastServerTrust { get; }
+}
+
+/// <summary>
+/// Calls the agent over <see cref="ControlPipe.Name"/>. Each call opens its own connection, so a
+/// restarted agent is picked up without the console noticing.
+/// </summary>
+public sealed class AgentControlClient : IAgentControlClient
+{
+    private static readonly TimeSpan ConnectTimeout = TimeSpan.FromSeconds(2);
+
+    public AgentServerTrust LastServerTrust { get; private set; } = AgentServerTrust.NameOnly;
+
+    public async Task<AgentCallResult<T>> CallAsync<T>(string operation, object? payload = null, CancellationToken ct = default)
+    {
+        var result = await CallCoreAsync<T>(operation, payload, ct).ConfigureAwait(false);
+        if (!result.Ok)
+        {
+            ConsoleLog.Write("Warning", $"Agent call {operation} ended {result.Status}: {result.Message}");
+        }
+
+        return result;
+    }
+
+    private async Task<AgentCallResult<T>> CallCoreAsync<T>(string operation, object? payload, CancellationToken ct)
+    {
+        using var pipe = new NamedPipeClientStream(".", ControlPipe.Name, PipeDirection.InOut, PipeOptions.Asynchronous);
+        try
+        {
+            await pipe.ConnectAsync(ConnectTimeout, ct).ConfigureAwait(false);
+        }
+        catch (Exception ex) when (ex is TimeoutException or IOException or UnauthorizedAccessException)
+        {
+            return AgentCallResult<T>.Fail(AgentCallStatus.AgentNotRunning,
+                "The signing agent is not running on this computer. Start it from the Start menu.");
+        }
+
+        // A program squatting on the pipe name must never receive a PIN or a registration key.
+        var serverPath = ServerExecutablePath(pipe);
+        if (serverPath is not null && !string.Equals(Path.GetFileName(serverPath), ControlPipe.AgentExecutableName, StringComparison.OrdinalIgnoreCase))
+        {
+            return AgentCallResult<T>.Fail(AgentCallStatus.ServerUnverified,
+                $"The program answering on the agent's control pipe is not the signing agent ({serverPath}); nothing was sent to it.");
+        }
+
+        LastServerTrust = serverPath is not null
+            && string.Equals(Path.GetFullPath(Path.GetDirectoryName(serverPath)!).TrimEnd('\\', '/'), AppContext.BaseDirectory.TrimEnd('\\', '/'), StringComparison.OrdinalIgnoreCase)
+                ? AgentServerTrust.Verified
+                : AgentServerTrust.NameOnly;
+
+        var request = new ControlRequest(operation, payload is null ? null : PipeFraming.ToElement(payload), Guid.NewGuid().ToString("N"));
+        try
+        {
+            await PipeFraming.WriteAsync(pipe, request, ct).ConfigureAwait(false);
+            // The operation's own time limit covers the wait for the answer to begin; the frame
+            // limit then covers only its transfer, so a 90-second token scan is not cut at 15.
+            var first = new byte[1];
+            var read = await pipe.ReadAsync(first, 0, 1, ct).WaitAsync(AgentOperations.TimeoutFor(operation), ct).ConfigureAwait(false);
+            var response = read == 0 ? null : await PipeFraming.ReadAsync<ControlResponse>(new ReplayStream(pipe, first[0]), ct).ConfigureAwait(false);
+            if (response is null)
+            {
+                return AgentCallResult<T>.Fail(AgentCallStatus.Failed, "The agent closed the connection without answering.");
+            }
+
+            if (response.Ok)
+            {
+                return AgentCallResult<T>.Success(PipeFraming.FromElement<T>(response.Payload)!);
+            }
+
+            return response.ErrorCode == "Denied"
+                ? AgentCallResult<T>.Fail(AgentCallStatus.Denied, response.Error ?? "This action needs the console to run as administrator.", response.ErrorCode)
+                : AgentCallResult<T>.Fail(AgentCallStatus.Failed, response.Error ?? "The agent could not complete the request.", response.ErrorCode);
+        }
+        catch (TimeoutException)
+        {
+            return AgentCallResult<T>.Fail(AgentCallStatus.Timeout, $"The agent did not answer {operation} in time.");
+        }
+        catch (Exception ex) when (ex is IOException or InvalidDataException or JsonException)
+        {
+            return AgentCallResult<T>.Fail(AgentCallStatus.Failed, $"The connection to the agent failed: {ex.Message}");
+        }
+    }
+
+    /// <summary>The executable of the process serving the pipe; null where it cannot be established (always off Windows).</summary>
+    private static string? ServerExecutablePath(NamedPipeClientStream pipe)
+    {
+        if (!OperatingSystem.IsWindows() || !GetNamedPipeServerProcessId(pipe.SafePipeHandle, out var processId))
+        {
+            return null;
+        }
+
+        using var process = OpenProcess(QueryLimitedInformation, false, processId);
+        var name = new StringBuilder(1024);
+        var size = (uint)name.Capacity;
+        return !process.IsInvalid && QueryFullProcessImageName(process, 0, name, ref size) ? name.ToString() : null;
+    }
+
+    private const uint QueryLimitedInformation = 0x1000;
+
+    [DllImport("kernel32.dll", SetLastError = true)]
+    [return: MarshalAs(UnmanagedType.Bool)]
+    private static extern bool GetNamedPipeServerProcessId(SafePipeHandle pipe, out uint processId);
+
+    [DllImport("kernel32.dll", SetLastError = true)]
+    private static extern SafeProcessHandle OpenProcess(uint access, [MarshalAs(UnmanagedType.Bool)] bool inherit, uint processId);
+
+    [DllImport("kernel32.dll", CharSet = CharSet.Unicode, EntryPoint = "QueryFullProcessImageNameW", SetLastError = true)]
+    [return: MarshalAs(UnmanagedType.Bool)]
+    private static extern bool QueryFullProcessImageName(SafeProcessHandle process, uint flags, StringBuilder name, ref uint size);
+
+    /// <summary>Hands back the byte read while waiting for the answer, then reads on from the pipe.</summary>
+    private sealed class ReplayStream(Stream inner, byte first) : Stream
+    {
+        private bool _replayed;
+
+        public override bool CanRead => true;
+        public override bool CanSeek => false;
+        public override bool CanWrite => false;
+        public override long Length => throw new NotSupportedException();
+        public override long Position { get => throw new NotSupportedException(); set => throw new NotSupportedException(); }
+
+        public override Task<int> ReadAsync(byte[] buffer, int offset, int count, CancellationToken ct)
+        {
+            if (_replayed || count == 0)
+            {
+                return inner.ReadAsync(buffer, offset, count, ct);
+            }
+
+            _replayed = true;
+            buffer[offset] = first;
+            return Task.FromResult(1);
+        }
+
+        public override int Read(byte[] buffer, int offset, int count) => ReadAsync(buffer, offset, count, CancellationToken.None).GetAwaiter().GetResult();
+        public override void Flush() { }
+        public override long Seek(long offset, SeekOrigin origin) => throw new NotSupportedException();
+        public override void SetLength(long value) => throw new NotSupportedException();
+        public override void Write(byte[] buffer, int offset, int count) => throw new NotSupportedException();
+    }
+}
