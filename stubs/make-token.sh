@@ -64,8 +64,8 @@ printf 'basicConstraints=critical,CA:FALSE\nkeyUsage=critical,digitalSignature,n
 openssl x509 -req -in "$WORK/cert.csr" -CA "$WORK/ca.pem" -CAkey "$WORK/ca.key" -CAcreateserial -days 730 -sha256 \
     -extfile "$WORK/ext" -out "$WORK/cert.pem" 2>/dev/null
 openssl x509 -in "$WORK/cert.pem" -outform DER -out "$WORK/cert.der"
-openssl x509 -in "$WORK/ca.pem" -outform DER -out "$WORK/ca.der"
-if command -v certmgr >/dev/null; then certmgr -add -c -m Trust "$WORK/ca.der" >/dev/null; fi
+openssl x509 -in "$WORK/ca.pem" -outform DER -out "$WORK/ca.crt"
+if command -v certmgr >/dev/null; then certmgr -add -c -m Trust "$WORK/ca.crt" >/dev/null; fi
 
 softhsm2-util --import "$WORK/key.p8" --token "$TOKEN_LABEL" --label "$OBJECT_LABEL" --id "$OBJECT_ID" --pin "$USER_PIN" >/dev/null
 p11 --login --pin "$USER_PIN" --write-object "$WORK/cert.der" --type cert --id "$OBJECT_ID" --label "$OBJECT_LABEL" >/dev/null
