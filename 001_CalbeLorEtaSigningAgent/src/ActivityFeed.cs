@@ -13,19 +13,16 @@ public sealed class ActivityFeed
     private readonly Queue<ActivityEntryDto> _entries = new();
     private long _sequence;
 
-    public ActivityEntryDto Record(ActivityKind kind, string message, string? tenant = null, string? reference = null, string result = "OK")
+    public void Record(ActivityKind kind, string message, string? tenant = null, string result = "OK")
     {
         lock (_lock)
         {
             // Numbered under the lock so sequence order is list order and readers can page by it.
-            var entry = new ActivityEntryDto(++_sequence, DateTimeOffset.UtcNow, kind, tenant, reference, result, message);
-            _entries.Enqueue(entry);
+            _entries.Enqueue(new ActivityEntryDto(++_sequence, DateTimeOffset.UtcNow, kind, tenant, null, result, message));
             if (_entries.Count > Capacity)
             {
                 _entries.Dequeue();
             }
-
-            return entry;
         }
     }
 

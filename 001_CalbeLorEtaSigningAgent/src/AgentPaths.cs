@@ -7,7 +7,7 @@ namespace CalbeLor.EtaSigningAgent;
 public static class AgentPaths
 {
     /// <summary>Per-user data; under Mono this is $XDG_DATA_HOME or ~/.local/share.</summary>
-    public static string DataDirectory => Path.Combine(
+    private static string DataDirectory => Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "CalbeLor", "EtaSigningAgent");
 
     public static string LogDirectory => Path.Combine(DataDirectory, "logs");

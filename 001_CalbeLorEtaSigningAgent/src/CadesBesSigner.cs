@@ -113,7 +113,7 @@ public sealed class CadesBesSigner
     /// whose signed attributes (content-type, signing-time, message-digest, signing-certificate-v2)
     /// are what <paramref name="sign"/> signs.
     /// </summary>
-    internal static string BuildCms(byte[] content, X509Certificate2 certificate, DateTimeOffset signingTime, Func<byte[], byte[]> sign)
+    private static string BuildCms(byte[] content, X509Certificate2 certificate, DateTimeOffset signingTime, Func<byte[], byte[]> sign)
     {
         var attributes = new AsnWriter(AsnEncodingRules.DER);
         // DER sorts the SET OF on pop, which is the order the verifier re-encodes to check the signature.

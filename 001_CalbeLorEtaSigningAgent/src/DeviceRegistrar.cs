@@ -43,8 +43,7 @@ public sealed class DeviceRegistrar
         }
 
         var (registration, message) = await _device.RegisterAsync(
-            _device.BackendBaseUrl, registrationKey.Trim(), Environment.MachineName, DeviceSigning.AgentVersion, certificates, ct)
-            .ConfigureAwait(false);
+            registrationKey.Trim(), Environment.MachineName, DeviceSigning.AgentVersion, certificates, ct).ConfigureAwait(false);
         _store.SaveRegistration(registration);
         _logger.LogInformation("Registered as signing device {DeviceId} for {Tenant} at {Backend}.",
             registration.DeviceId, registration.Tenant, registration.BackendBaseUrl);

@@ -65,8 +65,7 @@ public static class Program
         services.AddSingleton<TokenInventory>();
         services.AddSingleton<SecurityEventLog>();
         services.AddHostedService<LocalSignerBridge>();
-        // The control pipe server (ControlChannel) is registered here by the control-pipe work.
-        services.AddHostedService<ControlChannel.ControlPipeServer>();
+        services.AddHostedService<ControlPipeServer>();
 
         return builder.Build();
     }

@@ -19,14 +19,9 @@ public sealed class SecureAgentStore
     private StoreFile? _cache;
 
     public SecureAgentStore(ILogger<SecureAgentStore> logger)
-        : this(logger, AgentPaths.StorePath)
-    {
-    }
-
-    internal SecureAgentStore(ILogger<SecureAgentStore> logger, string path)
     {
         _logger = logger;
-        _path = path;
+        _path = AgentPaths.StorePath;
     }
 
     public void Invalidate()
@@ -43,8 +38,7 @@ public sealed class SecureAgentStore
         {
             lock (_lock)
             {
-                return [.. Load().Registrations.Select(r => new DeviceRegistration(
-                    r.Tenant, r.BackendBaseUrl, r.DeviceId, Unprotect(r.DeviceSecret), r.RegisteredAt))];
+                return [.. Load().Registrations.Select(r => r with { DeviceSecret = Unprotect(r.DeviceSecret) })];
             }
         }
     }
@@ -56,8 +50,7 @@ public sealed class SecureAgentStore
     public void SaveRegistration(DeviceRegistration registration) => Update(file =>
     {
         file.Registrations.RemoveAll(r => string.Equals(r.Tenant, registration.Tenant, StringComparison.OrdinalIgnoreCase));
-        file.Registrations.Add(new StoredRegistration(registration.Tenant, registration.BackendBaseUrl,
-            registration.DeviceId, Protect(registration.DeviceSecret), registration.RegisteredAt));
+        file.Registrations.Add(registration with { DeviceSecret = Protect(registration.DeviceSecret) });
         return true;
     });
 
@@ -141,8 +134,9 @@ public sealed class SecureAgentStore
         }
         catch (JsonException ex)
         {
-            // A damaged file is not silently replaced: the operator must re-register, and the log says why.
-            _logger.LogError(ex, "The agent store {Path} is damaged; it is read as empty.", _path);
+            // A damaged file is moved aside, not overwritten by the next change: the operator must re-register, and the log says why.
+            File.Move(_path, _path + ".damaged", overwrite: true);
+            _logger.LogError(ex, "The agent store {Path} is damaged; it was moved to {Damaged} and is read as empty.", _path, _path + ".damaged");
             return _cache = new StoreFile();
         }
     }
@@ -155,10 +149,9 @@ public sealed class SecureAgentStore
 
     private sealed class StoreFile
     {
-        public List<StoredRegistration> Registrations { get; set; } = [];
+        /// <summary>Each DeviceSecret here is the DPAPI-protected form.</summary>
+        public List<DeviceRegistration> Registrations { get; set; } = [];
 
         public Dictionary<string, string> Pins { get; set; } = new(StringComparer.Ordinal);
     }
-
-    private sealed record StoredRegistration(string Tenant, string BackendBaseUrl, Guid DeviceId, string DeviceSecret, DateTimeOffset RegisteredAt);
 }

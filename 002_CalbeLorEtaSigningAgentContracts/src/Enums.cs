@@ -15,8 +15,8 @@ public enum ActivityKind
 }
 
 /// <summary>
-/// Health of one certificate as the agent's inspection found it. Valid, ExpiringSoon and
-/// RevocationUnknown can sign; Read means the certificate was read but not yet inspected.
+/// Health of one certificate as the agent's inspection found it; the first failing check
+/// decides (dates, revocation, trusted issuer and chain, taxpayer, revocation status, expiry).
 /// </summary>
 public enum CertificateState
 {

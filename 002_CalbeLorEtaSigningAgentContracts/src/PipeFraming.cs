@@ -75,8 +75,12 @@ public static class PipeFraming
             // The timeout is enforced around the read rather than through its token, because not
             // every pipe implementation honours cancellation of a pending read.
             var pending = stream.ReadAsync(buffer, read, buffer.Length - read, ct);
-            if (remaining <= TimeSpan.Zero
-                || await Task.WhenAny(pending, Task.Delay(remaining, ct)).ConfigureAwait(false) != pending)
+            using var timer = CancellationTokenSource.CreateLinkedTokenSource(ct);
+            var expired = remaining <= TimeSpan.Zero
+                || await Task.WhenAny(pending, Task.Delay(remaining, timer.Token)).ConfigureAwait(false) != pending;
+            // The delay is stopped as soon as the read wins, so no timer outlives a frame.
+            timer.Cancel();
+            if (expired)
             {
                 ct.ThrowIfCancellationRequested();
                 throw new TimeoutException("The control pipe peer did not send a whole frame in time.");

@@ -8,6 +8,7 @@ public class ContractRulesTests
 {
     [Theory]
     [InlineData("pin=123456; tenant=acme", "pin=***; tenant=acme")]
+    [InlineData("registrationkey=EGK1.abcdefghijklmnop", "registrationkey=***")]
     [InlineData("Authorization: Device MDAxMjM0NTY3ODlhYmNkZWY= sent", "Authorization: Device *** sent")]
     [InlineData("key EGK1.abcdefghijklmnop used", "key EGK1.*** used")]
     [InlineData("mail ops@acme.example today", "mail *** today")]

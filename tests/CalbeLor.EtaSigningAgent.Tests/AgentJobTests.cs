@@ -115,7 +115,7 @@ public sealed class AgentJobTests(AgentFixture agent)
         {
             // Nothing listens on this port: the bridge reports the server as unreachable.
             agent.Get<SecureAgentStore>().SaveRegistration(new DeviceRegistration(
-                tenant, $"http://127.0.0.1:{AgentFixture.FreePort()}", Guid.NewGuid(), "secret", DateTimeOffset.UtcNow));
+                tenant, $"http://127.0.0.1:{AgentFixture.FreePort()}", Guid.NewGuid(), "secret"));
         }
 
         using var response = await agent.SignAsync(session, tenant);

@@ -188,7 +188,7 @@ public sealed class ControlPipeTests(AgentFixture agent)
     {
         await agent.RegisterAsync("acme");
         var store = agent.Get<SecureAgentStore>();
-        store.SaveRegistration(new DeviceRegistration("offline", $"http://127.0.0.1:{AgentFixture.FreePort()}", Guid.NewGuid(), "secret", DateTimeOffset.UtcNow));
+        store.SaveRegistration(new DeviceRegistration("offline", $"http://127.0.0.1:{AgentFixture.FreePort()}", Guid.NewGuid(), "secret"));
         try
         {
             var configuration = await Pipe.GetAsync<ServerConfigurationDto>(AgentOperations.ServerConfiguration);

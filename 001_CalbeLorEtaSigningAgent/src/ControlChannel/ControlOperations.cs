@@ -61,8 +61,13 @@ public sealed partial class ControlPipeServer
         },
         [AgentOperations.DeviceRemoveLocal] = (p, _) =>
         {
-            var tenant = Registration(Read<TenantRequest>(p).Tenant).Tenant;
-            _store.RemoveRegistration(tenant);
+            // RemoveRegistration says whether there was one, so no stored secret is decrypted to find out.
+            var tenant = Read<TenantRequest>(p).Tenant;
+            if (!_store.RemoveRegistration(tenant))
+            {
+                throw new RequestException("NotFound", $"This computer is not registered for '{tenant}'.");
+            }
+
             _activity.Record(ActivityKind.DeviceChanged, "The registration was removed from this computer.", tenant);
             return Done(Result($"This computer no longer signs for {tenant}. The device stays registered on the server until you revoke it there."));
         },
@@ -234,8 +239,8 @@ public sealed partial class ControlPipeServer
             ? JsonSerializer.SerializeToNode(issuers.Select(i => i.Trim()).Where(i => i.Length > 0).ToArray())
             : null);
 
-        // Written aside and moved over, so a failed write leaves the previous settings in place.
-        var temporary = path + ".tmp";
+        // Written aside under a name per call (concurrent updates must not share one) and moved over, so a failed write keeps the old settings.
+        var temporary = $"{path}.{Guid.NewGuid():N}.tmp";
         File.WriteAllText(temporary, root.ToJsonString(Indented));
         File.Move(temporary, path, overwrite: true);
         _logger.LogInformation("Settings written to {Path}.", path);
@@ -245,7 +250,8 @@ public sealed partial class ControlPipeServer
     private static LogTailDto TailLog(int lines)
     {
         var (file, tail, truncated) = ReadLogTail(Math.Clamp(lines, 1, MaxLogLines));
-        // Oldest lines go first when the answer would not fit in one frame.
+        // Oldest lines go first when the answer would not fit in one frame. Without a log file the name
+        // is null despite the contract's type: the console shows null as "No log file yet".
         return Fit(new LogTailDto(file?.Name!, tail, truncated),
             d => d.Lines.Count > 1 ? d with { Lines = [.. d.Lines.Skip(Math.Max(1, d.Lines.Count / 10))], Truncated = true } : null);
     }

@@ -111,7 +111,6 @@ public sealed partial class ControlPipeServer : BackgroundService
 
     private async Task ServeAsync(NamedPipeServerStream pipe, CancellationToken stopping)
     {
-        var (user, admin) = Identify(pipe);
         ControlRequest? request;
         try
         {
@@ -119,7 +118,7 @@ public sealed partial class ControlPipeServer : BackgroundService
         }
         catch (Exception ex) when (ex is JsonException or InvalidDataException or TimeoutException or EndOfStreamException)
         {
-            _events.Record(SecurityEventKind.MalformedRequest, $"The request could not be read ({ex.GetType().Name}).", user);
+            _events.Record(SecurityEventKind.MalformedRequest, $"The request could not be read ({ex.GetType().Name}).", Identify(pipe).User);
             await RespondAsync(pipe, ControlResponse.Failure("Malformed", "The request could not be read."), stopping).ConfigureAwait(false);
             return;
         }
@@ -130,6 +129,8 @@ public sealed partial class ControlPipeServer : BackgroundService
             return;
         }
 
+        // Only now: Windows lets the server impersonate its client once a message was read from the pipe.
+        var (user, admin) = Identify(pipe);
         var response = await DispatchAsync(request, user, admin, stopping).ConfigureAwait(false);
         await RespondAsync(pipe, response with { CorrelationId = request.CorrelationId }, stopping).ConfigureAwait(false);
     }

@@ -8,7 +8,7 @@ namespace CalbeLor.EtaSigningAgent.Contracts;
 /// </summary>
 public static class SecretRedactor
 {
-    public const string Mask = "***";
+    private const string Mask = "***";
 
     /// <summary>
     /// Returns the text with every match of <see cref="Diagnostics.RedactionRegexes"/> masked;
@@ -22,11 +22,11 @@ public static class SecretRedactor
         }
 
         var count = 0;
-        // Registration keys go first so a key after "registrationkey=" is counted once, and
-        // e-mail addresses last so an address already masked as a user name is not counted twice.
-        var result = Diagnostics.RedactionRegexes.Egk1TokenRegex().Replace(text, _ => { count++; return "EGK1." + Mask; });
-        result = Diagnostics.RedactionRegexes.BearerTokenRegex().Replace(result, m => { count++; return m.Groups[1].Value + Mask; });
+        // Assignments go before bare registration keys and e-mail addresses, so a key after
+        // "registrationkey=" or an address after "email=" is masked, and counted, once.
+        var result = Diagnostics.RedactionRegexes.BearerTokenRegex().Replace(text, m => { count++; return m.Groups[1].Value + Mask; });
         result = Diagnostics.RedactionRegexes.PasswordAssignmentRegex().Replace(result, m => { count++; return m.Groups[1].Value + Mask; });
+        result = Diagnostics.RedactionRegexes.Egk1TokenRegex().Replace(result, _ => { count++; return "EGK1." + Mask; });
         result = Diagnostics.RedactionRegexes.EmailAddressRegex().Replace(result, _ => { count++; return Mask; });
         redacted?.Invoke(count);
         return result;
