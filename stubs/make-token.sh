@@ -17,9 +17,10 @@ OBJECT_LABEL="CalbeLor Test Signer"
 OBJECT_ID="01"
 TAXPAYER="${TOKEN_TAXPAYER:-123456789}"
 
-if ! command -v softhsm2-util >/dev/null || ! command -v pkcs11-tool >/dev/null || ! command -v openssl >/dev/null; then
+if ! command -v softhsm2-util >/dev/null || ! command -v pkcs11-tool >/dev/null || ! command -v openssl >/dev/null \
+    || ! command -v certmgr >/dev/null; then
     apt-get update -qq
-    DEBIAN_FRONTEND=noninteractive apt-get install -y -qq softhsm2 opensc openssl
+    DEBIAN_FRONTEND=noninteractive apt-get install -y -qq softhsm2 opensc openssl mono-complete
 fi
 
 # Debian's documented path is a link into the multiarch folder; take whichever exists.
@@ -54,7 +55,7 @@ fi
 
 softhsm2-util --init-token --free --label "$TOKEN_LABEL" --pin "$USER_PIN" --so-pin "$SO_PIN" >/dev/null
 
-# The subject is written most-general first so .NET shows it as "CN=…, O=…, C=EG, OID.2.5.4.97=VATEG-…".
+# The subject is written in the reverse of the order .NET shows it in: "CN=…, O=…, C=EG, OID.2.5.4.97=VATEG-…".
 openssl req -x509 -newkey rsa:2048 -nodes -sha256 -days 3650 -keyout "$WORK/ca.key" -out "$WORK/ca.pem" \
     -subj "/C=EG/O=CalbeLor Test Authority/CN=CalbeLor Test Issuing CA" \
     -addext "basicConstraints=critical,CA:TRUE" -addext "keyUsage=critical,keyCertSign,cRLSign" 2>/dev/null
@@ -65,7 +66,7 @@ openssl x509 -req -in "$WORK/cert.csr" -CA "$WORK/ca.pem" -CAkey "$WORK/ca.key" 
     -extfile "$WORK/ext" -out "$WORK/cert.pem" 2>/dev/null
 openssl x509 -in "$WORK/cert.pem" -outform DER -out "$WORK/cert.der"
 openssl x509 -in "$WORK/ca.pem" -outform DER -out "$WORK/ca.crt"
-if command -v certmgr >/dev/null; then certmgr -add -c -m Trust "$WORK/ca.crt" >/dev/null; fi
+certmgr -add -c -m Trust "$WORK/ca.crt" >/dev/null  # Mono's machine trust store (mono-complete)
 
 softhsm2-util --import "$WORK/key.p8" --token "$TOKEN_LABEL" --label "$OBJECT_LABEL" --id "$OBJECT_ID" --pin "$USER_PIN" >/dev/null
 p11 --login --pin "$USER_PIN" --write-object "$WORK/cert.der" --type cert --id "$OBJECT_ID" --label "$OBJECT_LABEL" >/dev/null

@@ -38,12 +38,12 @@ public static class PipeFraming
     }
 
     /// <summary>
-    /// Reads one frame, which must arrive whole within <see cref="ControlPipe.FrameTimeout"/>.
-    /// Null when the peer closed the stream before a frame began.
+    /// Reads one frame, which must arrive whole within <paramref name="timeout"/> (by default
+    /// <see cref="ControlPipe.FrameTimeout"/>). Null when the peer closed the stream before a frame began.
     /// </summary>
-    public static async Task<T?> ReadAsync<T>(Stream stream, CancellationToken ct)
+    public static async Task<T?> ReadAsync<T>(Stream stream, CancellationToken ct, TimeSpan? timeout = null)
     {
-        var deadline = DateTime.UtcNow + ControlPipe.FrameTimeout;
+        var deadline = DateTime.UtcNow + (timeout ?? ControlPipe.FrameTimeout);
         var header = new byte[4];
         if (!await FillAsync(stream, header, deadline, ct).ConfigureAwait(false))
         {

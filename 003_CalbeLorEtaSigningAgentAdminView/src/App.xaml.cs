@@ -7,7 +7,7 @@ namespace CalbeLor.EtaSigningAgent.Admin;
 
 /// <summary>
 /// The console's start: builds the services and every page, shows the main window on the page
-/// named by the first argument (the tray and "Restart as administrator" pass one), and stops the
+/// named by the first argument ("Restart as administrator" passes one), and stops the
 /// shell on exit.
 /// </summary>
 public partial class App : Application

@@ -126,6 +126,27 @@ public sealed class UpdateCenterTests(BackendStubFixture stub) : IClassFixture<B
     }
 
     [Fact]
+    public async Task ConfirmedInstallDownloadsAndAcceptsTheVerifiedPackage()
+    {
+        using var center = Center("current", _ => true);
+        await center.CheckAsync();
+
+        await center.InstallAsync();
+
+        try
+        {
+            // Off Windows only the start of the .msi can fail; a rejected checksum would name SHA-256 and delete the file.
+            Assert.DoesNotContain("SHA-256", center.LastError ?? "");
+            Assert.True(File.Exists(Download), center.LastError);
+            Assert.False(center.IsDownloading || center.IsBusy);
+        }
+        finally
+        {
+            File.Delete(Download);
+        }
+    }
+
+    [Fact]
     public async Task RefusedConfirmationDownloadsNothing()
     {
         File.Delete(Download);

@@ -100,8 +100,11 @@ public sealed class AgentFixture : IAsyncLifetime
 
         if (_backend is { HasExited: false })
         {
-            _backend.Kill(entireProcessTree: true);
-            await _backend.WaitForExitAsync();
+            // A polite stop lets the stand-in delete its package folder; a kill is the fallback.
+            using (var term = Process.Start("kill", ["-TERM", _backend.Id.ToString()])) await term.WaitForExitAsync();
+            using var stopped = new CancellationTokenSource(TimeSpan.FromSeconds(10));
+            try { await _backend.WaitForExitAsync(stopped.Token); }
+            catch (OperationCanceledException) { _backend.Kill(entireProcessTree: true); await _backend.WaitForExitAsync(); }
         }
 
         if (_savedSettings is not null)

@@ -1,5 +1,6 @@
 using System.IO.Compression;
 using System.Text.Json;
+using CalbeLor.DesktopUpdate;
 using CalbeLor.EtaSigningAgent.Admin.Services;
 using CalbeLor.EtaSigningAgent.Admin.ViewModels;
 using CalbeLor.EtaSigningAgent.Contracts;
@@ -223,12 +224,26 @@ public sealed class PageTests(AgentFixture agent)
     }
 
     [Fact]
-    public async Task An_unknown_operation_fails_with_the_agents_reason()
+    public async Task Shell_header_shows_the_running_agent_and_sections_navigate()
     {
-        var result = await agent.Client.CallAsync<OperationResultDto>("no.such.operation");
+        var navigation = new NavigationService();
+        var notifications = new NotificationService();
+        // Start is never called, so the update center reads no feed.
+        var updates = UpdateCenter.ForApplication(typeof(ShellViewModel).Assembly, new UpdateHost { Confirm = _ => false });
+        navigation.Add("dashboard", new DashboardViewModel(agent.Client, navigation, notifications, Options));
+        var tenants = new TenantsViewModel(agent.Client, navigation);
+        navigation.Add("tenants", tenants);
+        var shell = new ShellViewModel(navigation, agent.Client, new WindowsElevationService(), new UiPreferencesStore(), notifications, Options, updates);
 
-        Assert.Equal(AgentCallStatus.Failed, result.Status);
-        Assert.False(string.IsNullOrWhiteSpace(result.Message));
+        await shell.RefreshHeaderAsync(CancellationToken.None);
+
+        Assert.Equal((IndicatorState.Ok, "Running"), (shell.AgentIndicator.State, shell.AgentIndicator.Value));
+        Assert.Equal((IndicatorState.Ok, "Connected"), (shell.ServerIndicator.State, shell.ServerIndicator.Value));
+        Assert.Equal((await agent.Client.CallAsync<AgentStatusDto>(AgentOperations.StatusGet)).Value!.AgentVersion, shell.AgentVersion);
+        Assert.Equal("Production", shell.EnvironmentName);
+        shell.SelectedSection = shell.Sections.Single(s => s.Key == "tenants");
+        Assert.Same(tenants, shell.CurrentPage);
+        tenants.Deactivate();
     }
 
     /// <summary>Stands in for the WPF message boxes and save dialog: says yes, and saves where the test says.</summary>

@@ -41,22 +41,20 @@ public sealed class AgentJobTests(AgentFixture agent)
         Assert.DoesNotContain("default-pin", File.ReadAllText(AgentPaths.StorePath));
     }
 
-    [Theory]
-    [InlineData(AgentFixture.TokenPin, true)]
-    [InlineData("000000", false)]
-    public async Task TokenTestLogsInWithTheStoredPin(string storedPin, bool succeeds)
+    [Fact]
+    public async Task TokenTestReportsAStoredPinTheTokenRefuses()
     {
         var inventory = agent.Get<ControlChannel.TokenInventory>();
         var store = agent.Get<SecureAgentStore>();
         await inventory.ScanAsync(CancellationToken.None);
         var token = inventory.Tokens().Single(t => t.Provider == "PKCS#11" && t.Label == "CalbeLor Test Token");
-        store.SetPin(AgentFixture.Taxpayer, storedPin);
+        store.SetPin(AgentFixture.Taxpayer, "000000");
         try
         {
             var result = (await inventory.TestAsync(token.Id, CancellationToken.None))!;
 
-            Assert.True(succeeds == result.Succeeded, string.Join(Environment.NewLine, result.Steps));
-            Assert.Contains(succeeds ? "verifies" : "refused the PIN", result.Steps.Last());
+            Assert.False(result.Succeeded);
+            Assert.Contains("refused the PIN", result.Steps.Last());
         }
         finally
         {

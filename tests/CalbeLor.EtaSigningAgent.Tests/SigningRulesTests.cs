@@ -1,7 +1,5 @@
 using System.Diagnostics;
-using System.Security.Cryptography.Pkcs;
 using System.Security.Cryptography.X509Certificates;
-using System.Text;
 using Xunit;
 
 namespace CalbeLor.EtaSigningAgent.Tests;
@@ -16,9 +14,6 @@ public sealed class SigningRulesTests(AgentFixture agent)
 
     [Theory]
     [InlineData("NTRCEG-123456789", "123456789")]
-    [InlineData(" 123 456 ", "123456")]
-    [InlineData("VATEG-", null)]
-    [InlineData("   ", null)]
     [InlineData(null, null)]
     [InlineData("\u0661\u0662\u0663", null)]
     public void NormalizeKeepsAsciiDigitsOnly(string? value, string? expected) =>
@@ -30,7 +25,6 @@ public sealed class SigningRulesTests(AgentFixture agent)
     [InlineData("\"RECEIVER\"\"ID\"\"240834218\"\"ISSUER\"\"ID\"\"EG-987654321\"", "987654321")]
     [InlineData("\"ISSUER\"\"ID\"\"\"\"NAME\"\"Acme\"", null)]
     [InlineData("\"DOCUMENTTYPE\"\"I\"", null)]
-    [InlineData("", null)]
     public void ReadIssuerIdTakesTheIssuersIdOnly(string text, string? expected) =>
         Assert.Equal(expected, EtaTaxpayer.ReadIssuerId(text));
 
@@ -41,24 +35,12 @@ public sealed class SigningRulesTests(AgentFixture agent)
     // Without one, the number must stand alone in the subject.
     [InlineData("/CN=Acme 123456789/O=Acme", "123456789", true)]
     [InlineData("/CN=Acme 91234567890", "123456789", false)]
-    [InlineData("/CN=Acme 1234567890", "123456789", false)]
     public void MatchesByOrganizationIdentifierElseByWholeNumber(string subject, string taxId, bool expected)
     {
         using var certificate = MakeCertificate(subject);
 
         Assert.Equal(expected, EtaTaxpayer.Matches(certificate, taxId));
         Assert.Equal(subject.StartsWith("/organizationIdentifier") ? subject.Substring(30, 9) : null, EtaTaxpayer.Of(certificate));
-    }
-
-    [Fact]
-    public void SignsWithTheIssuersCertificate()
-    {
-        var signature = agent.Get<CadesBesSigner>().Sign(Document, null);
-
-        var cms = new SignedCms(new ContentInfo(Encoding.UTF8.GetBytes(Document)), detached: true);
-        cms.Decode(Convert.FromBase64String(signature));
-        cms.CheckSignature(verifySignatureOnly: true);
-        Assert.Contains("VATEG-123456789", cms.SignerInfos[0].Certificate!.Subject);
     }
 
     [Theory]

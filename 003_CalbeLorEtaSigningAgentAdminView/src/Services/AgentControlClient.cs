@@ -71,7 +71,7 @@ public sealed class AgentControlClient : IAgentControlClient
                 "The signing agent is not running on this computer. Start it from the Start menu.");
         }
 
-        // A program squatting on the pipe name must never receive a PIN or a registration key.
+        // A server known to be some other program never receives a PIN or a registration key.
         var serverPath = ServerExecutablePath(pipe);
         if (serverPath is not null && !string.Equals(Path.GetFileName(serverPath), ControlPipe.AgentExecutableName, StringComparison.OrdinalIgnoreCase))
         {
@@ -88,11 +88,9 @@ public sealed class AgentControlClient : IAgentControlClient
         try
         {
             await PipeFraming.WriteAsync(pipe, request, ct).ConfigureAwait(false);
-            // The operation's own time limit covers the wait for the answer to begin; the frame
-            // limit then covers only its transfer, so a 90-second token scan is not cut at 15.
-            var first = new byte[1];
-            var read = await pipe.ReadAsync(first, 0, 1, ct).WaitAsync(AgentOperations.TimeoutFor(operation), ct).ConfigureAwait(false);
-            var response = read == 0 ? null : await PipeFraming.ReadAsync<ControlResponse>(new ReplayStream(pipe, first[0]), ct).ConfigureAwait(false);
+            // The answer gets the operation's own time limit, so a 90-second token scan is not cut
+            // at the 15 seconds a request frame gets.
+            var response = await PipeFraming.ReadAsync<ControlResponse>(pipe, ct, AgentOperations.TimeoutFor(operation)).ConfigureAwait(false);
             if (response is null)
             {
                 return AgentCallResult<T>.Fail(AgentCallStatus.Failed, "The agent closed the connection without answering.");
@@ -143,34 +141,4 @@ public sealed class AgentControlClient : IAgentControlClient
     [DllImport("kernel32.dll", CharSet = CharSet.Unicode, EntryPoint = "QueryFullProcessImageNameW", SetLastError = true)]
     [return: MarshalAs(UnmanagedType.Bool)]
     private static extern bool QueryFullProcessImageName(SafeProcessHandle process, uint flags, StringBuilder name, ref uint size);
-
-    /// <summary>Hands back the byte read while waiting for the answer, then reads on from the pipe.</summary>
-    private sealed class ReplayStream(Stream inner, byte first) : Stream
-    {
-        private bool _replayed;
-
-        public override bool CanRead => true;
-        public override bool CanSeek => false;
-        public override bool CanWrite => false;
-        public override long Length => throw new NotSupportedException();
-        public override long Position { get => throw new NotSupportedException(); set => throw new NotSupportedException(); }
-
-        public override Task<int> ReadAsync(byte[] buffer, int offset, int count, CancellationToken ct)
-        {
-            if (_replayed || count == 0)
-            {
-                return inner.ReadAsync(buffer, offset, count, ct);
-            }
-
-            _replayed = true;
-            buffer[offset] = first;
-            return Task.FromResult(1);
-        }
-
-        public override int Read(byte[] buffer, int offset, int count) => ReadAsync(buffer, offset, count, CancellationToken.None).GetAwaiter().GetResult();
-        public override void Flush() { }
-        public override long Seek(long offset, SeekOrigin origin) => throw new NotSupportedException();
-        public override void SetLength(long value) => throw new NotSupportedException();
-        public override void Write(byte[] buffer, int offset, int count) => throw new NotSupportedException();
-    }
 }
