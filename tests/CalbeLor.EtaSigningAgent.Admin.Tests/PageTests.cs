@@ -246,6 +246,18 @@ public sealed class PageTests(AgentFixture agent)
         tenants.Deactivate();
     }
 
+    [Fact]
+    public async Task About_shows_the_agents_version_and_architecture()
+    {
+        var page = new AboutViewModel(agent.Client, UpdateCenter.ForApplication(typeof(AboutViewModel).Assembly, new UpdateHost { Confirm = _ => false }), Options);
+
+        await page.ActivateAsync();
+
+        var status = (await agent.Client.CallAsync<AgentStatusDto>(AgentOperations.StatusGet)).Value!;
+        Assert.Equal((status.AgentVersion, status.ProcessArchitecture), (page.AgentVersion, page.AgentArchitecture));
+        page.Deactivate();
+    }
+
     /// <summary>Stands in for the WPF message boxes and save dialog: says yes, and saves where the test says.</summary>
     private sealed class Dialogs(string? savePath) : IDialogService
     {
