@@ -275,6 +275,12 @@ internal sealed class AgentTrayContext : ApplicationContext
             MessageBox.Show(StoreAccessDenied, "CalbeLor Signing Agent",
                 MessageBoxButtons.OK, MessageBoxIcon.Warning);
         }
+        catch (ArgumentException ex)
+        {
+            // The store refuses a tax number without digits; the operator reads why.
+            MessageBox.Show(ex.Message, "CalbeLor Signing Agent",
+                MessageBoxButtons.OK, MessageBoxIcon.Warning);
+        }
     }
 
     private void OpenConsole()

@@ -40,6 +40,8 @@ public static class Program
             ? level
             : LogLevel.Information;
         builder.Logging.AddProvider(new FileLoggerProvider(AgentPaths.LogDirectory, fileLevel));
+        // The host's default minimum (Information) would otherwise filter Debug and Trace before the file logger sees them.
+        builder.Logging.AddFilter<FileLoggerProvider>(null, fileLevel);
 
         var services = builder.Services;
         services.AddOptions<AgentOptions>()

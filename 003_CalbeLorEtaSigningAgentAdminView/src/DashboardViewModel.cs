@@ -65,6 +65,9 @@ public sealed partial class DashboardViewModel : PageViewModel
         while (!ct.IsCancellationRequested)
         {
             await RefreshCoreAsync(ct);
+            // Clears the busy flag after each pass so the page does not stay busy after the first
+            // load.
+            IsBusy = false;
             // WaitForNextTickAsync returns false once the timer is disposed, which ends the loop
             // without an exception.
             if (!await timer.WaitForNextTickAsync(ct))

@@ -94,15 +94,15 @@ public sealed partial class DiagnosticsViewModel : PageViewModel
     }
 
     /// <summary>
-    /// A line counts as warning/error from its level prefix ("[warn" / "[error]" / "[critical]").
+    /// A line counts as warning/error from the agent log's four-letter level tag ("[warn" / "[fail]" / "[crit]").
     /// </summary>
     internal static bool PassesLevel(string line, string filter) => filter switch
     {
-        "Errors only" => line.Contains("[error]", StringComparison.OrdinalIgnoreCase)
-                         || line.Contains("[critical]", StringComparison.OrdinalIgnoreCase),
+        "Errors only" => line.Contains("[fail]", StringComparison.OrdinalIgnoreCase)
+                         || line.Contains("[crit]", StringComparison.OrdinalIgnoreCase),
         "Warnings and errors" => line.Contains("[warn", StringComparison.OrdinalIgnoreCase)
-                                 || line.Contains("[error]", StringComparison.OrdinalIgnoreCase)
-                                 || line.Contains("[critical]", StringComparison.OrdinalIgnoreCase),
+                                 || line.Contains("[fail]", StringComparison.OrdinalIgnoreCase)
+                                 || line.Contains("[crit]", StringComparison.OrdinalIgnoreCase),
         _ => true,
     };
 

@@ -10,9 +10,13 @@ public sealed class ClientTests
     [Fact]
     public async Task Without_an_agent_a_call_reports_AgentNotRunning()
     {
-        var result = await new AgentControlClient().CallAsync<AgentStatusDto>(AgentOperations.StatusGet);
+        var client = new AgentControlClient();
+
+        var result = await client.CallAsync<AgentStatusDto>(AgentOperations.StatusGet);
 
         Assert.Equal(AgentCallStatus.AgentNotRunning, result.Status);
         Assert.Contains("not running", result.Message);
+        // Nothing answered, so the header has no development layout to warn of.
+        Assert.Equal(AgentServerTrust.Unknown, client.LastServerTrust);
     }
 }

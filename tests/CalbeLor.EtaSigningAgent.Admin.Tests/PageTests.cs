@@ -19,8 +19,16 @@ public sealed class PageTests(AgentFixture agent)
     {
         var page = new DashboardViewModel(agent.Client, new NavigationService(), new NotificationService(), Options);
 
-        await page.RefreshCoreAsync(CancellationToken.None);
+        // The page refreshes in a loop while shown; it is busy only until the first pass ends.
+        var shown = page.ActivateAsync();
+        for (var wait = 0; page.IsBusy && wait < 100; wait++)
+        {
+            await Task.Delay(100);
+        }
 
+        Assert.False(page.IsBusy);
+        page.Deactivate();
+        await shown;
         Assert.Null(page.ErrorMessage);
         Assert.Equal(7, page.Indicators.Count);
         Assert.Equal((DashboardStatus.AgentRunning, IndicatorState.Ok, "Running"), (page.Indicators[0].Title, page.Indicators[0].State, page.Indicators[0].Value));
@@ -125,8 +133,7 @@ public sealed class PageTests(AgentFixture agent)
 
         Assert.Null(page.ErrorMessage);
         page.SelectedCertificate = Assert.Single(page.Certificates, c => c.TaxpayerId == AgentFixture.Taxpayer);
-        Assert.Equal(CertificatesViewModel.Explain(page.SelectedCertificate), page.SelectedReason);
-        Assert.NotEqual("Unknown state.", page.SelectedReason);
+        Assert.Equal($"Usable for taxpayer {AgentFixture.Taxpayer}: within validity, chain trusted, not revoked.", page.SelectedReason);
         Assert.StartsWith("Not assigned on the server", page.AssignmentState);
     }
 
@@ -161,11 +168,27 @@ public sealed class PageTests(AgentFixture agent)
     [Fact]
     public async Task Diagnostics_previews_then_saves_a_redacted_zip()
     {
+        // A PIN the token refuses makes the agent log a signing failure as an error.
+        await agent.Client.CallAsync<OperationResultDto>(AgentOperations.PinSet, new SetPinRequest(AgentFixture.Taxpayer, "000000"));
+        try
+        {
+            Assert.StartsWith("400", await agent.SignNewSessionAsync("INV-BADPIN"));
+        }
+        finally
+        {
+            await agent.Client.CallAsync<OperationResultDto>(AgentOperations.PinSet, new SetPinRequest(AgentFixture.Taxpayer, "123456"));
+        }
+
         var path = Path.Combine(Path.GetTempPath(), $"calbelor-diagnostics-{Guid.NewGuid():N}.zip");
         var page = new DiagnosticsViewModel(agent.Client, new Dialogs(path), new NotificationService());
         await page.ActivateAsync();
         Assert.NotNull(page.LogFileName);
         Assert.NotEmpty(page.VisibleLines);
+        page.LevelFilter = "Errors only";
+        Assert.Contains(page.VisibleLines, l => l.Contains("Signing failed for session"));
+        Assert.All(page.VisibleLines, l => Assert.Contains("[fail]", l));
+        page.LevelFilter = "Warnings and errors";
+        Assert.Contains(page.VisibleLines, l => l.Contains("Signing failed for session"));
 
         await page.RunSelfTestCommand.ExecuteAsync(null);
         await page.PreviewExportCommand.ExecuteAsync(null);

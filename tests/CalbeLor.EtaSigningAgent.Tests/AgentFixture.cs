@@ -62,6 +62,7 @@ public sealed class AgentFixture : IAsyncLifetime
         Environment.SetEnvironmentVariable("Agent__TokenPin", TokenPin);
         // The test CA of stubs/make-token.sh publishes no revocation list.
         Environment.SetEnvironmentVariable("Agent__RevocationCheck", "NoCheck");
+        Environment.SetEnvironmentVariable("Agent__FileLogLevel", "Debug");
         Environment.SetEnvironmentVariable("Agent__AllowedOrigins__0", Origin);
         Environment.SetEnvironmentVariable("Agent__LocalBridgePort", new Uri(BridgeUrl).Port.ToString());
         Host = Program.BuildHost([]);

@@ -96,6 +96,7 @@ public sealed class AgentJobTests(AgentFixture agent)
     [InlineData("globex", 409, "DeviceRevoked")]
     [InlineData("initech", 403, "NotAssigned")]
     [InlineData("umbrella", 502, null)]
+    [InlineData("hooli", 400, null)]
     public async Task RefusesWhatTheStoreOrBackendDoesNotAllow(string tenant, int status, string? code)
     {
         var session = await agent.NewSessionAsync(tenant == "globex" || tenant == "initech" ? tenant : "acme");
@@ -109,11 +110,12 @@ public sealed class AgentJobTests(AgentFixture agent)
             // Initech enforces assignments, and none names the test token's certificate.
             await agent.RegisterAsync(tenant);
         }
-        else if (tenant == "umbrella")
+        else if (tenant is "umbrella" or "hooli")
         {
-            // Nothing listens on this port: the bridge reports the server as unreachable.
+            // Nothing listens on umbrella's port: the bridge reports the server as unreachable.
+            // The backend does not know hooli's device and says so, which the bridge passes on.
             agent.Get<SecureAgentStore>().SaveRegistration(new DeviceRegistration(
-                tenant, $"http://127.0.0.1:{AgentFixture.FreePort()}", Guid.NewGuid(), "secret"));
+                tenant, tenant == "hooli" ? agent.BackendUrl : $"http://127.0.0.1:{AgentFixture.FreePort()}", Guid.NewGuid(), "secret"));
         }
 
         using var response = await agent.SignAsync(session, tenant);
@@ -121,6 +123,11 @@ public sealed class AgentJobTests(AgentFixture agent)
         Assert.Equal(status, (int)response.StatusCode);
         using var document = JsonDocument.Parse(await response.Content.ReadAsStringAsync());
         Assert.Equal(code, document.RootElement.TryGetProperty("code", out var value) ? value.GetString() : null);
+        if (tenant == "hooli")
+        {
+            Assert.Equal("This device is not known or its secret is wrong.", document.RootElement.GetProperty("error").GetString());
+        }
+
         if (tenant == "globex")
         {
             var store = agent.Get<SecureAgentStore>();

@@ -58,9 +58,16 @@ public sealed class ControlPipeTests(AgentFixture agent)
     [Fact]
     public async Task RecordsAdminCallsInTheActivityFeedAndSecurityEvents()
     {
+        // Enough admin calls to fill both feeds: a full feed still answers in one frame.
+        var token = (await Pipe.GetAsync<List<TokenDto>>(AgentOperations.TokensScan)).First(t => t.Provider == "PKCS#11");
+        for (var call = 0; call < 520; call++)
+        {
+            await Pipe.GetAsync<OperationResultDto>(AgentOperations.TokenSetAlias, new TokenAliasRequest(token.Id, "Finance token", "Desk 2"));
+        }
+
         await Pipe.GetAsync<List<TokenDto>>(AgentOperations.TokensScan);
 
-        var activity = await Pipe.GetAsync<List<ActivityEntryDto>>(AgentOperations.ActivityRecent);
+        var activity = await Pipe.GetAsync<List<ActivityEntryDto>>(AgentOperations.ActivityRecent, new RecentRequest(500));
         var events = await Pipe.GetAsync<List<SecurityEventDto>>(AgentOperations.SecurityEvents, new RecentRequest(500));
 
         // Reads are not recorded, so the scan is the newest entry.
@@ -181,6 +188,8 @@ public sealed class ControlPipeTests(AgentFixture agent)
         Assert.StartsWith("agent-", tail.FileName);
         Assert.Equal(3, tail.Lines.Count);
         Assert.True(tail.Truncated);
+        // The fixture sets FileLogLevel Debug: the pipe server's Debug line reaches the file.
+        Assert.Contains(tail.Lines, l => l.Contains("[dbug]") && l.Contains(AgentOperations.LogsTail));
     }
 
     [Fact]

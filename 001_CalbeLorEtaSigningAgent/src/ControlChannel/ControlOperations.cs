@@ -118,7 +118,8 @@ public sealed partial class ControlPipeServer
     private static IReadOnlyList<T> Recent<T>(JsonElement? payload, Func<int, long, IReadOnlyList<T>> source)
     {
         var request = Optional<RecentRequest>(payload) ?? new();
-        return source(request.Max, request.AfterSequence);
+        // The oldest entries go first when the answer would not fit in one frame.
+        return Fit(source(request.Max, request.AfterSequence), l => l.Count > 1 ? [.. l.Skip(Math.Max(1, l.Count / 10))] : null);
     }
 
     private DeviceRegistration Registration(string? tenant) =>
@@ -425,13 +426,14 @@ public sealed partial class ControlPipeServer
             return new DiagnosticsBundleDto(DateTimeOffset.UtcNow, sections, count);
         }
 
-        // One frame carries the bundle: the log shrinks first, then the activity lists.
+        // One frame carries the bundle: the log shrinks first, down to the lists' length, then they
+        // take turns, so full activity lists do not leave the bundle without a log.
         var recent = 200;
         var lines = log.Count;
         var bundle = Build(recent, lines);
         while (!Fits(bundle) && (lines > 0 || recent > 1))
         {
-            if (lines > 0)
+            if (lines > recent)
             {
                 lines = lines * 3 / 4;
             }

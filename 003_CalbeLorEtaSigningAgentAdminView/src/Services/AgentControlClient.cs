@@ -22,6 +22,8 @@ public enum AgentCallStatus
 /// <summary>What the console knows about the process serving the control pipe.</summary>
 public enum AgentServerTrust
 {
+    /// <summary>No connection has established anything yet, or the last one failed.</summary>
+    Unknown,
     /// <summary>Only the pipe name matched: the server's program could not be established, or it is an agent elsewhere.</summary>
     NameOnly,
     /// <summary>The server is the agent executable installed beside this console.</summary>
@@ -45,7 +47,7 @@ public sealed class AgentControlClient : IAgentControlClient
 {
     private static readonly TimeSpan ConnectTimeout = TimeSpan.FromSeconds(2);
 
-    public AgentServerTrust LastServerTrust { get; private set; } = AgentServerTrust.NameOnly;
+    public AgentServerTrust LastServerTrust { get; private set; }
 
     public async Task<AgentCallResult<T>> CallAsync<T>(string operation, object? payload = null, CancellationToken ct = default)
     {
@@ -67,6 +69,7 @@ public sealed class AgentControlClient : IAgentControlClient
         }
         catch (Exception ex) when (ex is TimeoutException or IOException or UnauthorizedAccessException)
         {
+            LastServerTrust = AgentServerTrust.Unknown;
             return AgentCallResult<T>.Fail(AgentCallStatus.AgentNotRunning,
                 "The signing agent is not running on this computer. Start it from the Start menu.");
         }
