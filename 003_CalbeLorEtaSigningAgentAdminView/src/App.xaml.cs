@@ -13,6 +13,7 @@ namespace CalbeLor.EtaSigningAgent.Admin;
 public partial class App : Application
 {
     private const string WebSecurityAlertsUrl = "https://app.calbelor.example/settings/eta-signing-devices";
+    private const string WebConfigurationUrl = "https://app.calbelor.example/settings";
 
     private ShellViewModel? _shell;
 
@@ -26,7 +27,7 @@ public partial class App : Application
             Confirm = question => MessageBox.Show(question, "CalbeLor ETA Signing Agent", MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes,
             InstallNote = "The installer closes this console and restarts the signing agent; signing pauses until it finishes.",
         });
-        var options = new ConsoleOptions(10, WebSecurityAlertsUrl, updates.CatalogUrl);
+        var options = new ConsoleOptions(10, WebSecurityAlertsUrl, updates.CatalogUrl, WebConfigurationUrl);
         var agent = new AgentControlClient();
         var navigation = new NavigationService();
         var notifications = new NotificationService();

@@ -52,7 +52,7 @@ public abstract partial class ServerScopePageViewModel : PageViewModel
     }
 
     [RelayCommand]
-    private void OpenWebApp() => SecurityViewModel.OpenUrl(_options.WebSecurityAlertsUrl);
+    private void OpenWebApp() => SecurityViewModel.OpenUrl(_options.WebConfigurationUrl);
 
     /// <summary>Loads the server's configuration snapshot for every tenant this computer is registered
     /// for, then lets the page fill its own projection. The agent is the only thing that enumerates

@@ -115,6 +115,8 @@ public sealed partial class TokensViewModel : PageViewModel
 
 		// The operation log, limited to the client token operations.
 		var recent = await _agent.CallAsync<List<ActivityEntryDto>>("activity.recent", new RecentRequest(200, 0), ct);
+		// A reply that arrives after cancellation is dropped, as the token list's is.
+		ct.ThrowIfCancellationRequested();
 		// The operation log is used whenever it has a value, without going through Accept, so a
 		// failed call leaves the shown entries as they are.
 		if (recent.Value is not null)

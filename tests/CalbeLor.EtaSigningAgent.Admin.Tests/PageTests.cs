@@ -12,7 +12,7 @@ namespace CalbeLor.EtaSigningAgent.Admin.Tests;
 [Collection("agent")]
 public sealed class PageTests(AgentFixture agent)
 {
-    private static readonly ConsoleOptions Options = new(300, "https://app.calbelor.example/settings", "http://127.0.0.1/updates/CalbeLor.EtaSigningAgent.Admin.json");
+    private static readonly ConsoleOptions Options = new(300, "https://app.calbelor.example/settings", "http://127.0.0.1/updates/CalbeLor.EtaSigningAgent.Admin.json", "https://app.calbelor.example/settings");
 
     [Fact]
     public async Task Dashboard_shows_the_running_agent_and_the_scanned_token()

@@ -30,6 +30,11 @@ public sealed class TokenInventory
     private readonly Dictionary<string, TokenRecord> _tokens = new(StringComparer.Ordinal);
     private Dictionary<string, CertificateDto> _certificates = new(StringComparer.OrdinalIgnoreCase);
     private Dictionary<string, AliasEntry>? _aliases;
+    /// <summary>
+    /// Held from reading the aliases to swapping the cache, so concurrent edits apply one after
+    /// the other and never share the temporary file.
+    /// </summary>
+    private readonly Lock _aliasWrite = new();
 
     public TokenInventory(
         IEnumerable<ITokenProvider> providers,
@@ -122,6 +127,16 @@ public sealed class TokenInventory
             {
                 _logger.LogWarning("Token discovery through {Provider} failed ({Error}).", provider.Name, ex.Message);
                 errors.Add($"{provider.Name}: {ex.Message}");
+            }
+            catch (OperationCanceledException)
+            {
+                // The finally block below is never reached, so what earlier providers found is
+                // disposed here.
+                foreach (var certificate in found.SelectMany(f => f.Token.Certificates))
+                {
+                    certificate.Dispose();
+                }
+                throw;
             }
         }
 
@@ -430,9 +445,11 @@ public sealed class TokenInventory
             }
         }
 
+        using var writing = _aliasWrite.EnterScope();
         // Edits go into a copy, because the cached dictionary may be enumerated by readers. The
-        // copy replaces the cache only after the file has been written.
-        var aliases = new Dictionary<string, AliasEntry>(LoadAliases(), StringComparer.Ordinal);
+        // copy replaces the cache only after the file has been written. An unreadable file
+        // throws here rather than being overwritten by the edit alone.
+        var aliases = new Dictionary<string, AliasEntry>(LoadAliases(throwIfUnreadable: true), StringComparer.Ordinal);
 
         alias = Clean(alias, 64);
         description = Clean(description, 256);
@@ -463,7 +480,7 @@ public sealed class TokenInventory
         return true;
     }
 
-    private Dictionary<string, AliasEntry> LoadAliases()
+    private Dictionary<string, AliasEntry> LoadAliases(bool throwIfUnreadable = false)
     {
         lock (_lock)
         {
@@ -480,13 +497,13 @@ public sealed class TokenInventory
                 ? JsonSerializer.Deserialize<Dictionary<string, AliasEntry>>(File.ReadAllText(_aliasesPath), AliasJson) ?? []
                 : [];
         }
-        catch (Exception ex) when (ex is IOException or JsonException or UnauthorizedAccessException)
+        catch (Exception ex) when (!throwIfUnreadable && ex is IOException or JsonException or UnauthorizedAccessException)
         {
             // Unreadable aliases are a cosmetic loss, not an operational one. They are never replaced
             // silently, though: losing them is a problem the operator must be able to diagnose.
             _logger.LogWarning("Token aliases could not be read ({Error}).", ex.GetType().Name);
-            // The empty set is cached below, so this instance will not try to read the file again.
-            loaded = [];
+            // The empty set is not cached, so the next read tries the file again.
+            return [];
         }
 
         lock (_lock)
