@@ -28,7 +28,7 @@ public sealed class AgentFixture : IAsyncLifetime
     public const string Origin = "https://app.calbelor.example";
 
     private static readonly string Repo = FindRepo();
-    private static readonly string AgentDirectory = Path.Combine(Repo, "001_CalbeLorEtaSigningAgent", "bin", "Debug", "net48");
+    private static readonly string AgentDirectory = Path.Combine(Repo, "src", "CalbeLor.EtaSigningAgent", "bin", "Debug", "net48");
     private readonly string _home = Directory.CreateTempSubdirectory("calbelor-admin-tests-").FullName;
     private readonly StringBuilder _output = new();
     private Process? _backend, _agent;
