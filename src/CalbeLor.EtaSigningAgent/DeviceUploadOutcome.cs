@@ -1,16 +1,3 @@
-using System;
-using System.Buffers.Binary;
-using System.Formats.Asn1;
-using System.Net.Http.Headers;
-using System.Security.Cryptography;
-using System.Security.Cryptography.Pkcs;
-using System.Security.Cryptography.X509Certificates;
-using System.Text.Json;
-using Microsoft.Extensions.Configuration;
-using Microsoft.Extensions.Logging;
-using Microsoft.Extensions.Options;
-using System.Collections.Concurrent;
-
 namespace CalbeLor.EtaSigningAgent;
 public sealed class SigningCertificateNotFoundException(string message) : InvalidOperationException(message);
 /// <summary>

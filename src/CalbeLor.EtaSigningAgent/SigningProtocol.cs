@@ -4,9 +4,9 @@ using System.Text.Json.Serialization;
 namespace CalbeLor.EtaSigningAgent;
 
 /// <summary>
-/// server 排队的待签会话 Dto.
+/// A signing session the server has queued for this device.
 ///
-/// 字段对位 server 契约:
+/// The fields match the server's contract:
 /// `Id / InvoiceId / InvoiceInternalId / Status / CanonicalText /
 /// ExpiresAt / Created / ErrorMessage`.
 /// </summary>
@@ -21,19 +21,19 @@ public sealed record SigningSession(
     string? ErrorMessage);
 
 /// <summary>
-/// 签名回传 server 后, server 返回的最小可见结果;
-/// 用于本地日志与上层展示.
+/// The least the server answers once a signature is uploaded;
+/// used for the local log and for display.
 /// </summary>
 public sealed record SignatureUploadOutcome(
     string Status,
     string? Uuid,
     string? Message)
 {
-    /// <summary>server `status=Success` ⇒ 已被接受.</summary>
+    /// <summary>The server answered `status=Success`: the signature was accepted.</summary>
     public bool IsAccepted =>
         string.Equals(Status, "Success", StringComparison.OrdinalIgnoreCase);
 
-    /// <summary>server 拒绝: 会话已不处于 Pending, 调用方应结束该 invoice 的重试.</summary>
+    /// <summary>The server refused: the session is no longer Pending, so the caller stops retrying that invoice.</summary>
     public bool IsAlreadySigned =>
         string.Equals(Status, "NotSubmittable", StringComparison.OrdinalIgnoreCase)
         && Message is not null

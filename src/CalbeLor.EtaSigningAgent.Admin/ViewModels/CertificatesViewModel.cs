@@ -7,7 +7,7 @@ using CalbeLor.EtaSigningAgent.Contracts;
 namespace CalbeLor.EtaSigningAgent.Admin.ViewModels;
 
 /// <summary>
-/// The certificates this computer can sign with, and why each one cannot (the spec's per-certificate reasons), plus the read-only diagnostic the agent runs to prove a certificate actually works.
+/// The certificates this computer can sign with, and why each one cannot, plus the read-only diagnostic the agent runs to prove a certificate actually works.
 /// </summary>
 public sealed partial class CertificatesViewModel : PageViewModel
 {

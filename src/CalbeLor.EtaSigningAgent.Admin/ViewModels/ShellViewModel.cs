@@ -10,13 +10,13 @@ namespace CalbeLor.EtaSigningAgent.Admin.ViewModels;
 
 /// <summary>
 /// The product-level status surface. Badges render the canonical state,
-/// never the text (core §6).
+/// never the text.
 /// </summary>
 public sealed record StatusIndicator(
     string Title, IndicatorState State, string Value, string Detail, string Source);
 
 /// <summary>
-/// Shell of the superconsole: window chrome, navigation, status header and
+/// Shell of the console: window chrome, navigation, status header and
 /// notification toasts around the active page.
 /// </summary>
 public sealed partial class ShellViewModel : ObservableObject

@@ -11,13 +11,13 @@ namespace CalbeLor.EtaSigningAgent.Admin.ViewModels;
 /// </summary>
 public sealed partial class TenantsViewModel : PageViewModel
 {
-    private readonly IAgentControlClient agent;
-    private readonly INavigationService navigation;
+    private readonly IAgentControlClient _agent;
+    private readonly INavigationService _navigation;
 
     public TenantsViewModel(IAgentControlClient agent, INavigationService navigation)
     {
-        this.agent = agent;
-        this.navigation = navigation;
+        _agent = agent;
+        _navigation = navigation;
         Tenants = new ObservableCollection<TenantHealthDto>();
     }
 
@@ -40,7 +40,7 @@ public sealed partial class TenantsViewModel : PageViewModel
 
     internal async Task LoadAsync(CancellationToken ct)
     {
-        var status = await agent.CallAsync<AgentStatusDto>("status.get", null, ct);
+        var status = await _agent.CallAsync<AgentStatusDto>("status.get", null, ct);
         // A reply that arrives after cancellation is dropped here instead of being written into
         // Tenants, so a page left mid-load keeps what it already showed.
         ct.ThrowIfCancellationRequested();
@@ -56,6 +56,6 @@ public sealed partial class TenantsViewModel : PageViewModel
     [RelayCommand]
     private void OpenSettings()
     {
-        navigation.Navigate("settings");
+        _navigation.Navigate("settings");
     }
 }
